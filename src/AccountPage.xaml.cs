@@ -189,7 +189,7 @@ namespace WinArchive
             {
                 using (HttpClient client = new HttpClient())
                 {
-                    string tokenApiUrl = $"{Config.DraroVikApiUrl}token.php?login={Uri.EscapeDataString(username)}&password={Uri.EscapeDataString(password)}&pass={Config.DraroVikApiKey}";
+                    string tokenApiUrl = $"{Config.ZeMuApiUrl}token.php?login={Uri.EscapeDataString(username)}&password={Uri.EscapeDataString(password)}&pass={Config.ZeMuApiKey}";
                     string tokenResponseString = await client.GetStringAsync(tokenApiUrl);
                     
                     TokenResponse tokenResponse = null;
@@ -211,7 +211,7 @@ namespace WinArchive
 
                     if (tokenResponse != null && !string.IsNullOrEmpty(tokenResponse.confirmation_token))
                     {
-                        string userApiUrl = $"{Config.DraroVikApiUrl}user.php?token={tokenResponse.confirmation_token}&pass={Config.DraroVikApiKey}";
+                        string userApiUrl = $"{Config.ZeMuApiUrl}user.php?token={tokenResponse.confirmation_token}&pass={Config.ZeMuApiKey}";
                         string userResponseString = await client.GetStringAsync(userApiUrl);
 
                         try

@@ -115,6 +115,26 @@ namespace WinArchive
         }
 
         /// <summary>
+        /// Keeps the entries of the category (all of them when it is null or empty) and makes one tile
+        /// per title and publisher, in the order the titles first appear, with the newest version first.
+        /// </summary>
+        private List<CategoryPage.GroupedAppData> GroupByTitleAndPublisher(List<AppData> apps, string categoryType)
+        {
+            return apps
+                .Where(app => string.IsNullOrEmpty(categoryType) || app.Type == categoryType)
+                .GroupBy(app => new { app.Title, app.Publisher })
+                .Select(group => new CategoryPage.GroupedAppData
+                {
+                    Title = group.Key.Title,
+                    Icon = group.First().Icon,
+                    Publisher = group.Key.Publisher,
+                    Type = group.First().Type,
+                    Versions = group.OrderByDescending(app => app.AppVersion).ToList()
+                })
+                .ToList();
+        }
+
+        /// <summary>
         /// One grid tile. Title, Icon and Publisher feed the item template, and Versions holds the
         /// AppData entries collected for that tile.
         /// </summary>

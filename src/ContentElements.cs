@@ -34,6 +34,11 @@ namespace WinArchive
         private SpriteVisual _bannerGlassVisual;
         private CompositionEffectBrush _bannerGlassBrush;
         private bool _bannerGlassEffectInitialized = false;
+
+        public BannerItemControl()
+        {
+            this.InitializeComponent();
+        }
         
         private async void BannerItemControl_Loaded(object sender, RoutedEventArgs e)
         {
@@ -122,6 +127,16 @@ namespace WinArchive
             {
                 mainPage.Banner_Tapped(this, e);
             }
+        }
+        
+        private static T FindVisualParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            var parent = VisualTreeHelper.GetParent(child);
+            while (parent != null && !(parent is T))
+            {
+                parent = VisualTreeHelper.GetParent(parent);
+            }
+            return parent as T;
         }
         
         public void DisposeBannerGlassEffect()

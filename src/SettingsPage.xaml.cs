@@ -33,6 +33,7 @@ namespace WinArchive
         {
             base.OnNavigatedTo(e);
             UpdateAppVersion();
+            CheckForUpdates();
             InitializeLanguageComboBox();
             UpdateUIText();
         }

@@ -31,6 +31,19 @@ namespace WinArchive
         private SpriteVisual _glassVisual;
         private CompositionEffectBrush _glassBrush;
         private bool _glassEffectInitialized;
+        private DispatcherTimer _glassAnimationTimer;
+
+        public SidebarControl()
+        {
+            this.InitializeComponent();
+            Window.Current.SizeChanged += Current_SizeChanged;
+            UpdateUIText();
+
+            // Перезапуск жидкой анимации стекла
+            _glassAnimationTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+            _glassAnimationTimer.Tick += GlassAnimationTimer_Tick;
+            _glassAnimationTimer.Start();
+        }
         
         private async void SidebarControl_Loaded(object sender, RoutedEventArgs e)
         {
@@ -181,6 +194,21 @@ namespace WinArchive
         {
             if (_sidebarOpen)
                 CloseSidebarAnimated();
+        }
+
+        private void SidebarToggleButton_Click(object sender, RoutedEventArgs e)
+        {
+            SidebarTransform.X = 0;
+            SidebarPanel.Visibility = Visibility.Visible;
+            SidebarOverlay.Visibility = Visibility.Visible;
+            _sidebarOpen = true;
+        }
+
+        public void CloseSidebarAnimated()
+        {
+            // Completed-обработчики анимаций скрывают панель и затемнение
+            SidebarCloseAnimation.Begin();
+            OverlayAnimation.Begin();
         }
 
         private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
