@@ -16,7 +16,6 @@ namespace Windows.Graphics.Effects
 
     public interface IGraphicsEffect : IGraphicsEffectSource
     {
-        string Name { get; set; }
     }
 }
 
@@ -24,7 +23,6 @@ namespace Microsoft.Graphics.Canvas.Effects
 {
     public enum EffectBorderMode
     {
-        Soft = 0,
         Hard = 1
     }
 
@@ -71,7 +69,6 @@ namespace Windows.UI.Composition
 {
     public enum AnimationIterationBehavior
     {
-        Count = 0,
         Forever = 1
     }
 
@@ -133,12 +130,12 @@ namespace Windows.UI.Composition
 
     public sealed class CompositionEffectSourceParameter : IGraphicsEffectSource
     {
+        internal readonly string Name;
+
         public CompositionEffectSourceParameter(string name)
         {
             Name = name;
         }
-
-        public string Name { get; }
     }
 
     public class CompositionAnimation : CompositionObject

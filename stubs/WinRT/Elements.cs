@@ -28,7 +28,6 @@ namespace Windows.UI.Xaml
 
     public enum FocusState
     {
-        Unfocused = 0,
         Programmatic = 3
     }
 
@@ -250,12 +249,12 @@ namespace Windows.UI.Xaml.Media
 
     public sealed class SolidColorBrush : Brush
     {
+        internal readonly Color Color;
+
         public SolidColorBrush(Color color)
         {
             Color = color;
         }
-
-        public Color Color { get; }
     }
 
     public class ImageSource : DependencyObject
@@ -281,16 +280,12 @@ namespace Windows.UI.Xaml.Media.Imaging
 {
     public sealed class BitmapImage : ImageSource
     {
-        public BitmapImage()
-        {
-        }
+        internal readonly Uri UriSource;
 
         public BitmapImage(Uri uriSource)
         {
             UriSource = uriSource;
         }
-
-        public Uri UriSource { get; set; }
     }
 }
 
@@ -341,9 +336,8 @@ namespace Windows.UI.Xaml.Controls.Primitives
                 {
                     return;
                 }
-                object removed = SelectedItem;
                 _selectedIndex = value;
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(removed, SelectedItem));
+                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(SelectedItem));
             }
         }
 
@@ -370,15 +364,12 @@ namespace Windows.UI.Xaml.Controls
 
     public sealed class SelectionChangedEventArgs : RoutedEventArgs
     {
-        internal SelectionChangedEventArgs(object removed, object added)
+        internal SelectionChangedEventArgs(object added)
         {
-            RemovedItems = removed == null ? new List<object>() : new List<object> { removed };
             AddedItems = added == null ? new List<object>() : new List<object> { added };
         }
 
         public IList<object> AddedItems { get; }
-
-        public IList<object> RemovedItems { get; }
     }
 
     public class Control : FrameworkElement
@@ -468,7 +459,6 @@ namespace Windows.UI.Xaml.Controls
 
     public enum ContentDialogResult
     {
-        None = 0,
         Primary = 1
     }
 

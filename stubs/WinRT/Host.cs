@@ -333,7 +333,5 @@ namespace Windows.Foundation
     public struct Size
     {
         public double Width { get; set; }
-
-        public double Height { get; set; }
     }
 }

@@ -140,9 +140,6 @@ namespace Windows.Storage
 
     public interface IStorageItem
     {
-        string Name { get; }
-
-        string Path { get; }
     }
 
     public sealed class StorageFile : IStorageItem
@@ -166,16 +163,14 @@ namespace Windows.Storage
         public Task<BasicProperties> GetBasicPropertiesAsync() => Task.FromResult(new BasicProperties((ulong)new FileInfo(Path).Length));
     }
 
-    public sealed class StorageFolder : IStorageItem
+    public sealed class StorageFolder
     {
+        private readonly string Path;
+
         internal StorageFolder(string path)
         {
             Path = path;
         }
-
-        public string Name => global::System.IO.Path.GetFileName(Path);
-
-        public string Path { get; }
 
         public Task<StorageFile> CreateFileAsync(string desiredName, CreationCollisionOption options)
         {
@@ -237,14 +232,11 @@ namespace Windows.ApplicationModel
         {
             Name = (string)identity.Attribute("Name");
             Version = PackageVersion.Parse((string)identity.Attribute("Version") ?? "0.0.0.0");
-            Publisher = (string)identity.Attribute("Publisher");
         }
 
         public string Name { get; }
 
         public PackageVersion Version { get; }
-
-        public string Publisher { get; }
 
         public string FullName => Name + "_" + Version;
     }
@@ -388,10 +380,10 @@ namespace Windows.UI
 {
     public struct Color
     {
-        public byte A;
-        public byte R;
-        public byte G;
-        public byte B;
+        internal byte A;
+        internal byte R;
+        internal byte G;
+        internal byte B;
 
         public static Color FromArgb(byte a, byte r, byte g, byte b) => new Color { A = a, R = r, G = g, B = b };
     }
@@ -401,27 +393,26 @@ namespace Windows.UI.Popups
 {
     public interface IUICommand
     {
-        string Label { get; }
     }
 
     public sealed class UICommand : IUICommand
     {
+        internal readonly string Label;
+
         public UICommand(string label)
         {
             Label = label;
         }
-
-        public string Label { get; }
     }
 
     public sealed class MessageDialog
     {
+        private readonly string Content;
+
         public MessageDialog(string content)
         {
             Content = content;
         }
-
-        public string Content { get; }
 
         public string Title { get; set; }
 
