@@ -189,8 +189,9 @@ namespace WinArchive
             {
                 using (HttpClient client = new HttpClient())
                 {
-                    string tokenApiUrl = $"{Config.ZeMuApiUrl}token.php?login={Uri.EscapeDataString(username)}&password={Uri.EscapeDataString(password)}&pass={Config.ZeMuApiKey}";
-                    string tokenResponseString = await client.GetStringAsync(tokenApiUrl);
+                    string tokenApiUrl = $"{Config.ZeMuApiUrl}token.php";
+                    var tokenForm = new FormUrlEncodedContent(new Dictionary<string, string> { ["login"] = username, ["password"] = password, ["pass"] = Config.ZeMuApiKey });
+                    string tokenResponseString = await (await client.PostAsync(tokenApiUrl, tokenForm)).EnsureSuccessStatusCode().Content.ReadAsStringAsync();
                     
                     TokenResponse tokenResponse = null;
                     try
@@ -211,8 +212,9 @@ namespace WinArchive
 
                     if (tokenResponse != null && !string.IsNullOrEmpty(tokenResponse.confirmation_token))
                     {
-                        string userApiUrl = $"{Config.ZeMuApiUrl}user.php?token={tokenResponse.confirmation_token}&pass={Config.ZeMuApiKey}";
-                        string userResponseString = await client.GetStringAsync(userApiUrl);
+                        string userApiUrl = $"{Config.ZeMuApiUrl}user.php";
+                        var userForm = new FormUrlEncodedContent(new Dictionary<string, string> { ["token"] = tokenResponse.confirmation_token, ["pass"] = Config.ZeMuApiKey });
+                        string userResponseString = await (await client.PostAsync(userApiUrl, userForm)).EnsureSuccessStatusCode().Content.ReadAsStringAsync();
 
                         try
                         {

@@ -79,7 +79,7 @@ namespace WinArchive
 
         private async void LoadCategoryApps()
         {
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
             try
             {
                 // Every category requests the same endpoint. BaseApiUrl is joined by plain
@@ -87,9 +87,9 @@ namespace WinArchive
                 string json = await httpClient.GetStringAsync(Config.BaseApiUrl + "api/programs/filter");
                 ApiResponse apiResponse = JsonConvert.DeserializeObject<ApiResponse>(json);
                 // Status must equal "success" exactly. Any other status, or a null result from
-                // empty JSON, ends the method without touching the UI.
+                // empty JSON, is shown as a failed load.
                 if (apiResponse == null || !(apiResponse.Status == "success"))
-                    return;
+                    throw new Exception("Статус ответа: " + apiResponse?.Status);
                 this._apps = this.GroupByTitleAndPublisher(apiResponse.Data, this._categoryType);
                 this.ProgramsGridView.ItemsSource = (object) this._apps;
                 this.LoadingRing.IsActive = false;

@@ -90,7 +90,7 @@ namespace WinArchive
             {
                 // Если параметр - строка URL или пути, удаляем префикс url=
                 downloadUrl = urlOrPath.StartsWith("url=") ? urlOrPath.Substring(4) : urlOrPath;
-                FileNameText.Text = Path.GetFileName(downloadUrl);
+                FileNameText.Text = Path.GetFileName(downloadUrl?.Split('?', '#')[0]);
                 localFile = null;
             }
             else if (parameter is StorageFile file)
@@ -113,7 +113,7 @@ namespace WinArchive
         private async Task CheckAppInstallationStatus()
         {
             // Получаем пакет по имени файла
-            var fileName = localFile?.Name ?? Path.GetFileName(downloadUrl);
+            var fileName = localFile?.Name ?? Path.GetFileName(downloadUrl?.Split('?', '#')[0]);
             var packageName = Path.GetFileNameWithoutExtension(fileName);
 
             if (string.IsNullOrEmpty(packageName))
@@ -128,8 +128,7 @@ namespace WinArchive
 
                 // Ищем по части имени
                 var package = packages.FirstOrDefault(p => p.Id.Name == packageName ||
-                                                          p.Id.Name.Contains(packageName) ||
-                                                          packageName.Contains(p.Id.Name));
+                                                          packageName.StartsWith(p.Id.Name + "_"));
 
                 _isAppInstalled = package != null;
             }
@@ -155,7 +154,7 @@ namespace WinArchive
             switch (DeploymentModeComboBox.SelectedIndex)
             {
                 case 0: // Developer Mode
-                    return (DeploymentOptions)0x8000;
+                    return DeploymentOptions.DevelopmentMode;
                 case 1: // Force Close App
                     return DeploymentOptions.ForceApplicationShutdown;
                 case 2: // None
@@ -234,7 +233,7 @@ namespace WinArchive
                     });
 
                     // Получаем имя файла из URL
-                    var fileName = Path.GetFileName(downloadUrl);
+                    var fileName = Path.GetFileName(downloadUrl?.Split('?', '#')[0]);
                     // Значение по умолчанию на случай проблем с URL
                     if (string.IsNullOrEmpty(fileName))
                     {
@@ -374,7 +373,7 @@ namespace WinArchive
             try
             {
                 // Получаем информацию о пакете
-                var fileName = localFile?.Name ?? Path.GetFileName(downloadUrl);
+                var fileName = localFile?.Name ?? Path.GetFileName(downloadUrl?.Split('?', '#')[0]);
                 var packageName = Path.GetFileNameWithoutExtension(fileName);
 
                 // Ищем установленный пакет
@@ -383,8 +382,7 @@ namespace WinArchive
 
                 // Ищем по части имени, так как может быть content_package_1.3
                 var package = packages.FirstOrDefault(p => p.Id.Name == packageName ||
-                                                          p.Id.Name.Contains(packageName) ||
-                                                          packageName.Contains(p.Id.Name));
+                                                          packageName.StartsWith(p.Id.Name + "_"));
 
                 if (package != null)
                 {

@@ -68,7 +68,7 @@ namespace WinArchive
                         section=ApplicationData.Current.LocalSettings.Values["CurrentSection"] as string;
                     }
 
-                    string finalUrl = section != "всё,by_date,by_rand" ? apiUrl + "&section=" + section : apiUrl;
+                    string finalUrl = !new[] { "всё", "by_date", "by_rand" }.Contains(section) ? apiUrl + "&section=" + section : apiUrl;
 
                     string json = await client.GetStringAsync(finalUrl);
                     var programs = JsonConvert.DeserializeObject<List<AppData>>(json);
@@ -78,7 +78,10 @@ namespace WinArchive
                     int order = 0;
                     foreach (var app in programs)
                     {
-                        orderDict[app.Title + "_" + app.Publisher] = order++;
+                        if (!orderDict.ContainsKey(app.Title + "_" + app.Publisher))
+                        {
+                            orderDict[app.Title + "_" + app.Publisher] = order++;
+                        }
                     }
 
                     // Group by Title and Publisher, then order by the dictionary's values

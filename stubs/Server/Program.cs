@@ -37,12 +37,14 @@ app.MapGet("/api/programs/filter", (HttpRequest request) => Results.Text(new Jso
     ["metadata"] = new JsonObject { ["total"] = catalog.Count, ["type"] = "all", ["timestamp"] = DateTime.UtcNow.ToString("o") }
 }.ToJsonString(), "application/json"));
 
-app.MapGet("/search.php", (HttpRequest request, string query) => Results.Text(new JsonArray(catalog
-    .Where(e => ((string?)e!["title"] ?? "").Contains(query, StringComparison.OrdinalIgnoreCase))
+app.MapGet("/search.php", (HttpRequest request, string query, string? section) => Results.Text(new JsonArray(catalog
+    .Where(e => ((string?)e!["title"] ?? "").Contains(query, StringComparison.OrdinalIgnoreCase) && (section == null || (string?)e!["type"] == section))
     .Select(e => WithLink(request, e!)).ToArray()).ToJsonString(), "application/json"));
 
-app.MapGet("/get-info/token.php", (string? login, string? password, string? pass) =>
+app.MapPost("/get-info/token.php", async (HttpRequest request) =>
 {
+    var form = await request.ReadFormAsync();
+    string? login = form["login"], password = form["password"], pass = form["pass"];
     var user = users.FirstOrDefault(u => (string?)u!["username"] == login && (string?)u!["password"] == password);
     if (pass != (string?)service["api_key"])
     {
@@ -53,8 +55,10 @@ app.MapGet("/get-info/token.php", (string? login, string? password, string? pass
         : new JsonObject { ["confirmation_token"] = TokenOf(user), ["userid"] = user["id"]!.ToString() }).ToJsonString(), "application/json");
 });
 
-app.MapGet("/get-info/user.php", (string? token, string? pass) =>
+app.MapPost("/get-info/user.php", async (HttpRequest request) =>
 {
+    var form = await request.ReadFormAsync();
+    string? token = form["token"], pass = form["pass"];
     if (pass != (string?)service["api_key"])
     {
         return Results.Text(new JsonObject { ["error"] = "invalid api key" }.ToJsonString(), "application/json", statusCode: 403);

@@ -172,8 +172,13 @@ namespace Windows.Storage
             Path = path;
         }
 
+        /// <summary>Refuses, as Windows does, a name with a character that Windows file names can't hold.</summary>
         public Task<StorageFile> CreateFileAsync(string desiredName, CreationCollisionOption options)
         {
+            if (desiredName.IndexOfAny("<>:\"/\\|?*".ToCharArray()) >= 0)
+            {
+                return Task.FromException<StorageFile>(new ArgumentException("The filename, directory name, or volume label syntax is incorrect."));
+            }
             string path = global::System.IO.Path.Combine(Path, desiredName);
             File.WriteAllBytes(path, Array.Empty<byte>());
             return Task.FromResult(new StorageFile(path));
@@ -264,7 +269,8 @@ namespace Windows.Management.Deployment
     public enum DeploymentOptions
     {
         None = 0,
-        ForceApplicationShutdown = 1
+        ForceApplicationShutdown = 1,
+        DevelopmentMode = 2
     }
 
     public sealed class DeploymentResult

@@ -47,9 +47,12 @@ namespace WinArchive.Tests
             string data = Stand.NewData(baseApiUrl: Stand.ServiceUrl + "missing/");
 
             string screen = Stand.Run(data, Stand.Menu(3), "screen", "click SearchToggleButton", "type TopSearchBox racer", "click SearchButton", "screen");
+            string refused = Stand.Run(Stand.NewData(baseApiUrl: Stand.Answering("{\"status\":\"error\"}")), Stand.Menu(3), "screen");
 
             Assert.Contains("ErrorTextBlock: Не удалось загрузить приложения. Проверьте интернет-соединение.", screen);
             Assert.Contains("ErrorTextBlock: Failed to load programs:", screen);
+            Assert.Contains("ErrorTextBlock: Не удалось загрузить приложения. Проверьте интернет-соединение.", refused);
+            Assert.DoesNotContain("(loading)", refused);
         }
 
         [Fact]

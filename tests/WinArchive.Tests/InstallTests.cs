@@ -13,6 +13,7 @@ namespace WinArchive.Tests
 
             string install = Stand.Run(data, "tap BannerItemControl 2", "click InstallButton", "click InstallButton", "screen");
             string uninstall = Stand.Start("winarchive:url=" + Stand.ServiceUrl + "packages/OfficeWriter_1.0.0.0.appx", data, "screen", "click InstallButton", "screen");
+            string withQuery = Stand.Start("winarchive:url=" + Stand.ServiceUrl + "packages/ChatNow_2.5.0.0.appx?source=catalog", data, "click InstallButton", "screen");
 
             Assert.Contains("StatusText: Installation completed!", install);
             Assert.Contains("InstallButton: (Uninstall)", install);
@@ -20,6 +21,8 @@ namespace WinArchive.Tests
             Assert.Contains("[page] Protocol_install", uninstall);
             Assert.Contains("InstallButton: (Uninstall)", uninstall);
             Assert.EndsWith("InstallButton: (Install)\nStatusText: Application successfully uninstalled!\n", uninstall);
+            Assert.Contains("FileNameText: ChatNow_2.5.0.0.appx\n", withQuery);
+            Assert.Contains("StatusText: Installation completed!", withQuery);
         }
 
         [Fact]
@@ -33,9 +36,15 @@ namespace WinArchive.Tests
             }
 
             string screen = Stand.Start(file, data, "screen", "click InstallButton", "screen");
+            string other = Path.Combine(data, "RoadRacerPro_1.0.0.0.appx");
+            File.WriteAllText(other, "not a package");
+            string sharedPrefix = Stand.Start(other, data, "screen", "click InstallButton");
+            string again = Stand.Start(file, data, "screen");
 
             Assert.Contains("FileNameText: RoadRacer_1.2.0.0.appx", screen);
             Assert.Contains("StatusText: Installation completed!", screen);
+            Assert.Contains("InstallButton: (Install)", sharedPrefix);
+            Assert.Contains("InstallButton: (Uninstall)", again);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
 
@@ -50,6 +51,7 @@ namespace WinArchive.Tests
             }
             info.Environment["XDG_DATA_HOME"] = data;
             info.Environment["HTTP_PROXY"] = ServiceUrl;
+            info.Environment["NO_PROXY"] = "127.0.0.1";
             info.Environment["LANG"] = "en_US.UTF-8";
             using var process = Process.Start(info);
             var output = process.StandardOutput.ReadToEndAsync();
@@ -72,13 +74,38 @@ namespace WinArchive.Tests
             return folder.FullName;
         }
 
-        private static string StartService()
+        /// <summary>A service of its own that answers every request with the given JSON; returns its URL.</summary>
+        public static string Answering(string json)
+        {
+            string url = "http://127.0.0.1:" + FreePort() + "/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    var context = listener.GetContext();
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(json));
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            return url;
+        }
+
+        private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            string url = "http://127.0.0.1:" + port + "/";
+            return port;
+        }
+
+        private static string StartService()
+        {
+            string url = "http://127.0.0.1:" + FreePort() + "/";
             var info = new ProcessStartInfo("dotnet") { UseShellExecute = false };
             info.ArgumentList.Add(Path.Combine(Root, "stubs", "Server", "bin", Configuration, "net10.0", "Server.dll"));
             info.ArgumentList.Add("--urls");
