@@ -25,7 +25,7 @@ namespace WinArchive
         /// <summary>
         /// Grouped result of the last successful load, which is also the grid's ItemsSource.
         /// </summary>
-        private List<CategoryPage.GroupedAppData> _apps;
+        private List<GroupedAppData> _apps;
         /// <summary>
         /// _categoryType keeps the raw navigation parameter, which may be null, and it is the value
         /// handed to grouping. _displayCategoryType is only the title that is shown.
@@ -47,19 +47,14 @@ namespace WinArchive
 
         private void OnPropertyChanged(string propertyName)
         {
-            // Copying the handler to a local first means an unsubscription between the null check
-            // and the call cannot make the invocation fail.
-            PropertyChangedEventHandler propertyChanged = this.PropertyChanged;
-            if (propertyChanged == null)
-                return;
-            propertyChanged((object) this, new PropertyChangedEventArgs(propertyName));
+            this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         public CategoryPage()
         {
             this.InitializeComponent();
             SidebarControl.SetMainFrame(this.Frame);
-            ((FrameworkElement) this).DataContext = (object) this;
+            this.DataContext = this;
         }
 
         protected override void OnNavigatedTo(NavigationEventArgs e)
@@ -91,7 +86,7 @@ namespace WinArchive
                 if (apiResponse == null || !(apiResponse.Status == "success"))
                     throw new Exception("Статус ответа: " + apiResponse?.Status);
                 this._apps = this.GroupByTitleAndPublisher(apiResponse.Data, this._categoryType);
-                this.ProgramsGridView.ItemsSource = (object) this._apps;
+                this.ProgramsGridView.ItemsSource = this._apps;
                 this.LoadingRing.IsActive = false;
                 this.ErrorTextBlock.Visibility = Visibility.Collapsed;
             }
@@ -106,24 +101,24 @@ namespace WinArchive
 
         private void ProgramsGridView_ItemClick(object sender, ItemClickEventArgs e)
         {
-            CategoryPage.GroupedAppData groupedApp = e.ClickedItem as CategoryPage.GroupedAppData;
+            GroupedAppData groupedApp = e.ClickedItem as GroupedAppData;
             // Tiles with a null or empty Versions list are ignored, so First below cannot throw.
-            if (groupedApp == null || groupedApp.Versions == null || !((IEnumerable<AppData>) groupedApp.Versions).Any<AppData>())
+            if (groupedApp == null || groupedApp.Versions == null || !groupedApp.Versions.Any())
                 return;
             // Only the first version is passed, in whatever order the grouping step produced.
-            this.Frame.Navigate(typeof (WinArchive.AppPage), (object) ((IEnumerable<AppData>) groupedApp.Versions).First<AppData>());
+            this.Frame.Navigate(typeof(AppPage), groupedApp.Versions.First());
         }
 
         /// <summary>
         /// Keeps the entries of the category (all of them when it is null or empty) and makes one tile
         /// per title and publisher, in the order the titles first appear, with the newest version first.
         /// </summary>
-        private List<CategoryPage.GroupedAppData> GroupByTitleAndPublisher(List<AppData> apps, string categoryType)
+        private List<GroupedAppData> GroupByTitleAndPublisher(List<AppData> apps, string categoryType)
         {
             return apps
                 .Where(app => string.IsNullOrEmpty(categoryType) || app.Type == categoryType)
                 .GroupBy(app => new { app.Title, app.Publisher })
-                .Select(group => new CategoryPage.GroupedAppData
+                .Select(group => new GroupedAppData
                 {
                     Title = group.Key.Title,
                     Icon = group.First().Icon,
