@@ -324,7 +324,7 @@ namespace WinArchive
                 var result = await packageManager.AddPackageAsync(
                     new Uri(packageFile.Path), null, deploymentOptions);
 
-                if (result.ErrorText == null || result.ErrorText == "" || result.ErrorText == string.Empty)
+                if (string.IsNullOrEmpty(result.ErrorText))
                 {
                     // Обновляем состояние
                     _isAppInstalled = true;
