@@ -123,14 +123,13 @@ namespace WinArchive
         public string Id { get; set; }
 
         /// <summary>
-        /// Programmid and CommentMetadata.ProgramId read the same JSON key despite their different
-        /// C# spellings.
+        /// Reads the same JSON key as CommentMetadata.ProgramId.
         /// </summary>
         [JsonProperty("programmid")]
-        public string Programmid { get; set; }
+        public string ProgramId { get; set; }
 
         [JsonProperty("userid")]
-        public string Userid { get; set; }
+        public string UserId { get; set; }
 
         [JsonProperty("username")]
         public string Username { get; set; }
