@@ -318,8 +318,8 @@ namespace WinArchive
                         var textBlock = stackPanel.Children[1] as TextBlock;
                         if (textBlock != null)
                         {
-                            var iconName = item.Tag.ToString();
-                            switch (iconName)
+                            var pageTag = item.Tag.ToString();
+                            switch (pageTag)
                             {
                                 case "MainPage":
                                     textBlock.Text = isRussian ? "Главная" : "Home";
