@@ -46,8 +46,7 @@ namespace WinArchive
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
-            _searchQuery = e.Parameter as string;
-            SearchQuery = _searchQuery;
+            SearchQuery = e.Parameter as string;
 
             if (!string.IsNullOrEmpty(_searchQuery))
             {
